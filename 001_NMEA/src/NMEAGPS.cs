@@ -42,8 +42,8 @@ namespace NMEA
     // Constructor, must get port name and baud rate
     public NMEAGPS(string SP, int BR)
     {
-      // With an empty port name or a baud rate below 1 the port is never created, so every later
-      // member that touches SerPort throws.
+      // With an empty port name or a baud rate below 1 the port is never created: Start returns
+      // false, and every other member that touches SerPort throws.
       if((SP=="")|(BR<1)) return;
 
       SerPort = new SerialPort(SP, BR, Parity.None,8, StopBits.One);
@@ -55,6 +55,19 @@ namespace NMEA
 
       ValidationTimer.Elapsed += new ElapsedEventHandler(ValidationTimer_Tick);
       ValidationTimer.Start();
+
+      // Mono never raises DataReceived: there a background thread reads the port instead.
+      if (Type.GetType("Mono.Runtime") != null) new Thread(PollPort){IsBackground = true}.Start();
+    }
+
+    // Reads the open port every 100 ms until Dispose
+    private void PollPort()
+    {
+      while (SerPort != null)
+      {
+        try{ProcessNMEA_Message(null, null);}catch{};
+        Thread.Sleep(100);
+      }
     }
 
     // Destructor
@@ -84,7 +97,7 @@ namespace NMEA
 
     public bool Start(bool Silent)
     {
-      if(SerPort.PortName == "") return false;
+      if(SerPort == null || SerPort.PortName == "") return false;
       try
       {
         if (SerPort.IsOpen)
