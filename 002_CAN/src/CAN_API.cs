@@ -307,22 +307,21 @@ namespace CAN
         }
         
         /// <summary>
-        /// First throws InvalidOperationException on an empty list, and the read lock is then never
-        /// released; callers should check CountMsgList first.
+        /// First throws InvalidOperationException on an empty list; callers should check
+        /// CountMsgList first.
         /// </summary>
         public CANMessage GetFirstMsg()
         {
             rw.EnterReadLock();
-            CANMessage Msg = DATA.CANMsgList.First();
-            rw.ExitReadLock();
-            return Msg;
+            try { return DATA.CANMsgList.First(); }
+            finally { rw.ExitReadLock(); }
         }
 
         public void RemoveFirstMsg()
         {
             rw.EnterWriteLock();
-            DATA.CANMsgList.RemoveFirst();
-            rw.ExitWriteLock();            
+            try { DATA.CANMsgList.RemoveFirst(); }
+            finally { rw.ExitWriteLock(); }
         }
 
         public void DiscardFilters()
@@ -490,9 +489,7 @@ namespace CAN
             SendCommand(COMM_CLEAR_ERROR);
             byte[] DefaultAns = { 0x80, 0x07 };
             AnsverCAN Ansver = GetAnsver();
-            // Validated against the get-error code, so the clear reply is accepted only if the
-            // adapter echoes that code.
-            if (ValidAnswer(Ansver, COMM_GET_ERROR)) return Ansver.Data;
+            if (ValidAnswer(Ansver, COMM_CLEAR_ERROR)) return Ansver.Data;
             return DefaultAns;
         }
 
@@ -542,7 +539,7 @@ namespace CAN
                         CANMsg.Standard = false;
                         CANMsg.Lenght -= 0x09;
                         CANMsg.Data = new byte[8];
-                        CANMsg.ID = ReadID(bit29:false);
+                        CANMsg.ID = ReadID(bit29:true);
                         SerPort.Read(CANMsg.Data, 0x00, CANMsg.Lenght);
                         CANMsg.TimeStamp = ReadTimeStamp();
                         break;
@@ -581,8 +578,7 @@ namespace CAN
         {
             // An empty filter list accepts every message.
             if (DATA.FilterList.Count == 0) return true;
-            // A byte index limits matching to the first 255 filters.
-            for (byte i = 0; i < DATA.FilterList.Count; i++)
+            for (int i = 0; i < DATA.FilterList.Count; i++)
                 if (ID == DATA.FilterList[i].ID) return true;
             return false;
         }
