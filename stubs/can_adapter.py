@@ -7,7 +7,8 @@ Commands are 43 LEN CMD [payload] XOR 0D and replies 43 LEN CMD DATA XOR 0D, LEN
 DATA, XOR over everything before it. While serial output is on, each line "ID DATA" (hex) of
 FRAMES_FILE goes out once a second as a CAN frame; IDs above 0x7FF are 29-bit.
 """
-import os, select, signal, sys, time, tty
+import os, select, sys, time
+from serial_pty import open_port, send
 
 NAME = b"CANview - USB"
 BTR = [(0x9D, 0x7F, 0xCE), (0x0D, 0x7F, 0xCE), (0x04, 0x7F, 0xCE), (0x04, 0x7F, 0xBE),
@@ -29,21 +30,9 @@ def main():
     with open(path) as f:
         frames = [(int(l.split()[0], 16), bytes.fromhex(l.split()[1] if len(l.split()) > 1 else ""))
                   for l in f if l.strip()]
-    master, slave = os.openpty()
-    tty.setraw(slave)
-    os.set_blocking(master, False)
-    if os.path.lexists(port):
-        os.remove(port)
-    os.symlink(os.ttyname(slave), port)
-    signal.signal(signal.SIGTERM, lambda *a: sys.exit(0))
+    master = open_port(port)
     state, buf = dict(START), b""
     started = last = next_send = 0.0
-
-    def send(data):
-        try:
-            os.write(master, data)
-        except BlockingIOError:  # nobody reads the port
-            pass
 
     try:
         while True:
@@ -54,9 +43,9 @@ def main():
                     ext = can_id > 0x7FF
                     payload = can_id.to_bytes(4 if ext else 2, "big") + data
                     if state["timestamp"] & 0x0F:
-                        send(frame(0x03 if ext else 0x01, payload + (ms & 0xFFFFFFFF).to_bytes(4, "big")))
+                        send(master, frame(0x03 if ext else 0x01, payload + (ms & 0xFFFFFFFF).to_bytes(4, "big")))
                     else:
-                        send(frame(0x02 if ext else 0x00, payload))
+                        send(master, frame(0x02 if ext else 0x00, payload))
                     last = now
                 next_send = now + 1
             wait = max(0, next_send - now) if state["output"] else None
@@ -103,7 +92,7 @@ def main():
                     state, reply = dict(START), b""
                 else:
                     continue
-                send(frame(cmd, reply))
+                send(master, frame(cmd, reply))
     finally:
         os.remove(port)
 

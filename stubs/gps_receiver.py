@@ -7,7 +7,8 @@ each ending in CR LF. Each sentence the host sends is printed with whether its c
 right $PSRF103 sets the rate of its message type (0 stops it, n sends it every n seconds), and a
 $PSRF100 is printed only (a pty has no baud rate).
 """
-import os, select, signal, sys, time, tty
+import os, select, sys, time
+from serial_pty import open_port, send
 
 TYPES = ["GGA", "GLL", "GSA", "GSV", "RMC", "VTG"]  # message types of $PSRF103, in order
 
@@ -24,13 +25,7 @@ def main():
     port, path = sys.argv[1], sys.argv[2]
     with open(path) as f:
         sentences = [l.strip() for l in f if l.strip()]
-    master, slave = os.openpty()
-    tty.setraw(slave)
-    os.set_blocking(master, False)
-    if os.path.lexists(port):
-        os.remove(port)
-    os.symlink(os.ttyname(slave), port)
-    signal.signal(signal.SIGTERM, lambda *a: sys.exit(0))
+    master = open_port(port)
     rates, tick, buf, next_send = {}, 0, b"", time.monotonic()
     try:
         while True:
@@ -38,10 +33,7 @@ def main():
                 for s in sentences:
                     n = rates.get(s[3:6], 1)
                     if n and tick % n == 0:
-                        try:
-                            os.write(master, (s + "\r\n").encode())
-                        except BlockingIOError:  # nobody reads the port
-                            pass
+                        send(master, (s + "\r\n").encode())
                 tick, next_send = tick + 1, next_send + 1
             if select.select([master], [], [], max(0, next_send - time.monotonic()))[0]:
                 buf += os.read(master, 1024)

@@ -8,12 +8,12 @@ public class StandIn : IDisposable
 {
     public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
     public readonly string Port;
+    readonly string Data = Path.GetTempFileName();
     readonly Process Proc;
 
     public StandIn(string Script, string Port, string[] Lines, string Options = "")
     {
         this.Port = Port;
-        string Data = Path.GetTempFileName();
         File.WriteAllLines(Data, Lines);
         ProcessStartInfo Info = new ProcessStartInfo("python3", "-u " + Path.Combine(Stubs, Script) + " " + Port + " " + Data + " " + Options);
         Info.UseShellExecute = false;
@@ -28,6 +28,7 @@ public class StandIn : IDisposable
         if (!Proc.HasExited) Proc.Kill();
         string Output = Proc.StandardOutput.ReadToEnd();
         File.Delete(Port);
+        File.Delete(Data);
         return Output;
     }
 
