@@ -16,20 +16,23 @@ BTR = [(0x9D, 0x7F, 0xCE), (0x0D, 0x7F, 0xCE), (0x04, 0x7F, 0xCE), (0x04, 0x7F, 
 START = {"cia": 3, "timestamp": 0x00, "output": 0}
 
 
+def xor(data):
+    x = 0
+    for b in data:
+        x ^= b
+    return x
+
+
 def frame(cmd, data):
     body = bytes([0x43, len(data) + 1, cmd]) + bytes(data)
-    x = 0
-    for b in body:
-        x ^= b
-    return body + bytes([x, 0x0D])
+    return body + bytes([xor(body), 0x0D])
 
 
 def main():
     port, path = sys.argv[1], sys.argv[2]
     error = bytes.fromhex(sys.argv[sys.argv.index("--error") + 1]) if "--error" in sys.argv else b"\0\0"
     with open(path) as f:
-        frames = [(int(l.split()[0], 16), bytes.fromhex(l.split()[1] if len(l.split()) > 1 else ""))
-                  for l in f if l.strip()]
+        frames = [(int(w[0], 16), bytes.fromhex("".join(w[1:]))) for w in map(str.split, f) if w]
     master = open_port(port)
     state, buf = dict(START), b""
     started = last = next_send = 0.0
@@ -60,10 +63,7 @@ def main():
                 if len(buf) < n + 4:
                     break
                 msg, buf = buf[:n + 4], buf[n + 4:]
-                x = 0
-                for b in msg[:n + 2]:
-                    x ^= b
-                if x != msg[n + 2] or msg[n + 3] != 0x0D:
+                if xor(msg[:n + 2]) != msg[n + 2] or msg[n + 3] != 0x0D:
                     buf = msg[1:] + buf
                     continue
                 cmd, arg = msg[2], msg[3:n + 2]
