@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.Globalization;
 using System.Windows.Forms;
 using ODBC;
 using Xunit;
@@ -29,6 +30,9 @@ public class MySQLTests
         Assert.False(DB.Test_Conection());
         Assert.False(DB.SuccesAfterTest);
         Assert.Contains("Access denied", Log.Text);
+        Log.Text = "";
+        Assert.False(DB.Delete_Table("test_cycle"));
+        Assert.Contains("Access denied", Log.Text);
     }
 
     [Fact]
@@ -36,20 +40,21 @@ public class MySQLTests
     {
         TextBox Log = new TextBox();
         MySQL DB = new MySQL("robotics", "robot", "robot", Log);
-        Assert.True(DB.Create_Table("test_cycle", "id INT AUTO_INCREMENT PRIMARY KEY, reading DOUBLE", "test"));
+        DB.Delete_Table("test_cycle");  // left by a failed run
+        Assert.True(DB.Create_Table("test_cycle", "id INT AUTO_INCREMENT PRIMARY KEY, reading DOUBLE, label VARCHAR(20)", "test"));
         Assert.True(DB.Insert_Record("test_cycle", "reading", "1.5"));
-        Assert.True(DB.Insert_Record("test_cycle", "reading", "-2.25"));
+        Assert.True(DB.Insert_Record("test_cycle", "reading, label", "-2.25, 2026-12"));  // the label is text, not 2026 minus 12
         Assert.Contains("test_cycle", DB.Get_Tables("robotics"));
         Assert.Contains(". Table: test_cycle", Log.Text);
 
-        List<double> Rows = new List<double>();
+        List<string> Rows = new List<string>();
         using (OdbcConnection Con = new OdbcConnection("DSN=robotics;UID=robot;PWD=robot"))
         {
             Con.Open();
-            OdbcDataReader Reader = new OdbcCommand("SELECT reading FROM test_cycle ORDER BY id", Con).ExecuteReader();
-            while (Reader.Read()) Rows.Add(Reader.GetDouble(0));
+            OdbcDataReader Reader = new OdbcCommand("SELECT reading, label FROM test_cycle ORDER BY id", Con).ExecuteReader();
+            while (Reader.Read()) Rows.Add(Reader.GetDouble(0).ToString(CultureInfo.InvariantCulture) + " " + Reader[1]);
         }
-        Assert.Equal(new[] { 1.5, -2.25 }, Rows);
+        Assert.Equal(new[] { "1.5 ", "-2.25 2026-12" }, Rows);
 
         Assert.True(DB.Delete_Table("test_cycle"));
         Assert.DoesNotContain("test_cycle", DB.Get_Tables("robotics"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Data.Odbc;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -62,6 +63,7 @@ namespace ODBC
 		// Test Database Conection
 		public bool Test_Conection()
 		{
+			if (OdbcCon != null) OdbcCon.Dispose();
 			OdbcCon = new OdbcConnection(this.ConStr);
 			try
 			{
@@ -78,6 +80,7 @@ namespace ODBC
 			catch (OdbcException ex)
 			{
                 if(txtLog != null)txtLog.AppendText("\r\n"+ex.Message);
+                ConectedOK = false;
 				return false;
 			}
 		}
@@ -139,11 +142,13 @@ namespace ODBC
 		}
 
 
-		// Insert Record
+		// Insert Record: Fields and Data are comma separated lists of column names and plain values
 		public bool Insert_Record(string tab, string Fields, string Data)
 		{
             if (!Connect()) return false;
-            if (ExecuteCommand("INSERT INTO " + tab + " (" + Fields + ") VALUES (" + Data + ")")) return true;
+            string Columns = string.Join(", ", Fields.Split(',').Select(F => "`" + EscapeIdentifier(F.Trim()) + "`"));
+            string[] Values = Data.Split(',').Select(V => V.Trim()).ToArray();
+            if (ExecuteCommand("INSERT INTO `" + EscapeIdentifier(tab) + "` (" + Columns + ") VALUES (" + string.Join(", ", Values.Select(V => "?")) + ")", Values)) return true;
             MessageBox.Show(
                 "Could not insert record into the table.",
                 "Database connection error",
@@ -157,16 +162,16 @@ namespace ODBC
         // Connect to DB
         public bool Connect()
         {
-            if (OdbcCon == null) try
+            try
             {
-                OdbcCon = new OdbcConnection(this.ConStr);
+                if (OdbcCon == null) OdbcCon = new OdbcConnection(this.ConStr);
+                if (OdbcCon.State != System.Data.ConnectionState.Open) OdbcCon.Open();
             }
             catch (OdbcException ex)
             {
                 if (txtLog != null) txtLog.AppendText("\r\n" + ex.Message);
                 return false;
             }
-            if (OdbcCon.State != System.Data.ConnectionState.Open) OdbcCon.Open();
             return true;
         }
         
@@ -179,12 +184,13 @@ namespace ODBC
             if (OdbcCon != null) { try { OdbcCon.Close(); } catch { } }            
         }
 
-        // Execute sql command with out records returned
-        private bool ExecuteCommand(string Com)
+        // Execute sql command with out records returned, Values bound in order to its ? parameters
+        private bool ExecuteCommand(string Com, params string[] Values)
         {
             try
             {
                 OdbcCom = new OdbcCommand(Com, OdbcCon);
+                foreach (string Value in Values) OdbcCom.Parameters.AddWithValue("", Value);
                 OdbcCom.ExecuteNonQuery();
                 return true;
             }
