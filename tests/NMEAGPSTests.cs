@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -16,7 +17,11 @@ public class NMEAGPSTests
     [Fact]
     public void OpensAndClosesAndChangesPortOnlyWhileClosed()
     {
-        Assert.False(new NMEAGPS("", 4800).Start(true));
+        NMEAGPS NoPort = new NMEAGPS("", 4800);
+        Assert.False(NoPort.Start(true));
+        Assert.False(NoPort.IsOpen);
+        Assert.Equal("", NoPort.Port);
+        NoPort.SetNMEABaudRate(9600);
         using (Receiver("/tmp/gps_open", Munich))
         {
             NMEAGPS GPS = new NMEAGPS("/tmp/gps_open", 4800);
@@ -36,22 +41,27 @@ public class NMEAGPSTests
     [Fact]
     public void ReadsPositionAltitudeSpeedAndCourseInBothHemispheres()
     {
-        foreach (bool North in new[] { true, false })
-            using (Receiver("/tmp/gps_position", North ? Munich : Sydney))
-            {
-                NMEAGPS GPS = new NMEAGPS("/tmp/gps_position", 4800);
-                Assert.True(GPS.Start(true));
-                Thread.Sleep(1500);
-                GPSData D = GPS.GetGPSActual;
-                GPS.Dispose();
-                Assert.Equal(North ? 48.1173 : 33.8688, D.Latitude, 3);
-                Assert.Equal(North ? 11.5167 : 151.2093, D.Longitude, 3);
-                Assert.Equal(North, D.N_S);
-                Assert.Equal(North, D.E_W);
-                Assert.Equal(North ? 545.4 : -12.5, D.Altitude, 3);
-                Assert.Equal(North ? 10.2 : 5.9, D.Speed, 3);
-                Assert.Equal(North ? 54.7 : 352.1, D.Course, 3);
-            }
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");  // a decimal comma
+        try
+        {
+            foreach (bool North in new[] { true, false })
+                using (Receiver("/tmp/gps_position", North ? Munich : Sydney))
+                {
+                    NMEAGPS GPS = new NMEAGPS("/tmp/gps_position", 4800);
+                    Assert.True(GPS.Start(true));
+                    Thread.Sleep(1500);
+                    GPSData D = GPS.GetGPSActual;
+                    GPS.Dispose();
+                    Assert.Equal(North ? 48.1173 : 33.8688, D.Latitude, 3);
+                    Assert.Equal(North ? 11.5167 : 151.2093, D.Longitude, 3);
+                    Assert.Equal(North, D.N_S);
+                    Assert.Equal(North, D.E_W);
+                    Assert.Equal(North ? 545.4 : -12.5, D.Altitude, 3);
+                    Assert.Equal(North ? 10.2 : 5.9, D.Speed, 3);
+                    Assert.Equal(North ? 54.7 : 352.1, D.Course, 3);
+                }
+        }
+        finally { CultureInfo.DefaultThreadCurrentCulture = null; }
     }
 
     [Fact]
@@ -70,6 +80,13 @@ public class NMEAGPSTests
             Thread.Sleep(1500);
             Assert.True(GPS.ValidData);
             GPS.SetNMEAMsgRate(0, 0, 0, 0, 0, 0);
+            Thread.Sleep(6000);
+            Assert.False(GPS.ValidData);
+
+            GPS.SetNMEAMsgRate(1, 0, 0, 0, 0, 1);
+            Thread.Sleep(1500);
+            Assert.True(GPS.ValidData);
+            GPS.SetNMEAMsgRate(1, 0, 0, 0, 0, 0);  // VTG stops, GGA goes on
             Thread.Sleep(6000);
             Assert.False(GPS.ValidData);
             GPS.Dispose();

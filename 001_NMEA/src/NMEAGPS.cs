@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Text;
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Threading;
 using System.Timers;
@@ -38,12 +39,17 @@ namespace NMEA
     System.Timers.Timer ValidationTimer = new System.Timers.Timer(5000);
     private bool ValidVTG = false;
     private bool ValidGGA = false;
+    // Arrived since the timer last restarted: it restarts only once both have, so either one
+    // missing for 5000 ms clears ValidData.
+    private bool SeenVTG = false;
+    private bool SeenGGA = false;
 
     // Constructor, must get port name and baud rate
     public NMEAGPS(string SP, int BR)
     {
-      // With an empty port name or a baud rate below 1 the port is never created: Start returns
-      // false, and every other member that touches SerPort throws.
+      // With an empty port name or a baud rate below 1 the port is never created: Start and Stop
+      // return false, IsOpen is false, Port is "", SetNMEABaudRate sends nothing and SetNMEAMsgRate
+      // throws.
       if((SP=="")|(BR<1)) return;
 
       SerPort = new SerialPort(SP, BR, Parity.None,8, StopBits.One);
@@ -84,6 +90,7 @@ namespace NMEA
         GC.SuppressFinalize(SerPort);
       }
       SerPort = null;
+      ValidationTimer.Dispose();
       GC.SuppressFinalize(this);
     }
     
@@ -137,12 +144,12 @@ namespace NMEA
       return true;
     }
 
-    public bool IsOpen{get {return SerPort.IsOpen;}}
+    public bool IsOpen{get {return SerPort != null && SerPort.IsOpen;}}
 
     /// <summary>
     /// The port name can only change while the port is closed; otherwise the new value is ignored.
     /// </summary>
-    public string Port{get {return SerPort.PortName;} set{if(!SerPort.IsOpen) SerPort.PortName = value;}}
+    public string Port{get {return SerPort == null ? "" : SerPort.PortName;} set{if(SerPort != null && !SerPort.IsOpen) SerPort.PortName = value;}}
 
     public GPSData GetGPSActual{get {return GPSActual;}}
 
@@ -168,7 +175,7 @@ namespace NMEA
 
     public void SetNMEABaudRate(int BR)
     {
-      if(!SerPort.IsOpen) return;
+      if(!IsOpen) return;
       try
       {
         // PSRF100 switches the receiver's baud rate; only the receiver changes, the local SerPort
@@ -225,16 +232,16 @@ namespace NMEA
       {
         // Latitude and longitude are stored unsigned; hemisphere is kept separately in N_S and
         // E_W.
-        GPSActual.Latitude  = ConvertToDeg((float)Convert.ToDouble(fields[2])/100F);
+        GPSActual.Latitude  = ConvertToDeg((float)Convert.ToDouble(fields[2], CultureInfo.InvariantCulture)/100F);
         GPSActual.N_S       = fields[3]=="N";
 
-        GPSActual.Longitude = ConvertToDeg((float)Convert.ToDouble(fields[4])/100F);
+        GPSActual.Longitude = ConvertToDeg((float)Convert.ToDouble(fields[4], CultureInfo.InvariantCulture)/100F);
         GPSActual.E_W       = fields[5]=="E";
 
-        GPSActual.Altitude  = (float)Convert.ToDouble(fields[9]);
+        GPSActual.Altitude  = (float)Convert.ToDouble(fields[9], CultureInfo.InvariantCulture);
         // ValidData needs both GGA and VTG to have arrived since the last timer tick or Stop.
-        ValidGGA = true;                // message valid
-        Reset_ValidationTimer();
+        ValidGGA = SeenGGA = true;      // message valid
+        if (SeenVTG) { SeenGGA = SeenVTG = false; Reset_ValidationTimer(); }
       }
       catch(Exception ee)
       {
@@ -256,11 +263,11 @@ namespace NMEA
     {
       try
       {
-        GPSActual.Course   = (float)Convert.ToDouble(fields[1]);          // course over ground
+        GPSActual.Course   = (float)Convert.ToDouble(fields[1], CultureInfo.InvariantCulture);          // course over ground
         // Field 7 of VTG is ground speed in km/h; field 1 is true course in degrees.
-        GPSActual.Speed    = (float)Convert.ToDouble(fields[7]);          // Km/hr
-        ValidVTG = true;                // message valid
-        Reset_ValidationTimer();
+        GPSActual.Speed    = (float)Convert.ToDouble(fields[7], CultureInfo.InvariantCulture);          // Km/hr
+        ValidVTG = SeenVTG = true;      // message valid
+        if (SeenGGA) { SeenGGA = SeenVTG = false; Reset_ValidationTimer(); }
       }
       catch(Exception ee)
       {
@@ -283,8 +290,8 @@ namespace NMEA
     // If this timer ticks, somethig is wrong with message format
     private void ValidationTimer_Tick(Object source, ElapsedEventArgs e)
     {
-      // Fires when no valid GGA or VTG arrived for 5000 ms, since each valid sentence restarts the
-      // timer.
+      // Fires when GGA or VTG has not arrived for 5000 ms, since each pair of valid sentences restarts
+      // the timer.
       ValidGGA=ValidVTG=false;
     }
 
