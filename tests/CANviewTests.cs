@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,10 +14,15 @@ public class CANviewFixture : IDisposable
     public readonly CANview CAN;
     public readonly List<string> Events = new List<string>();
 
+    // A CANview opens every serial port it finds: only inside stubs/run is the console's hidden
+    public static void InSandbox()
+    {
+        if (Environment.GetEnvironmentVariable("LD_PRELOAD") == null) throw new InvalidOperationException("Run the tests through stubs/run");
+    }
+
     public CANviewFixture()
     {
-        // A CANview opens every serial port it finds: only inside stubs/run is the console's hidden
-        if (Environment.GetEnvironmentVariable("LD_PRELOAD") == null) throw new InvalidOperationException("Run the tests through stubs/run");
+        InSandbox();
         Adapter = new StandIn("can_adapter.py", "/dev/ttyUSB0", new[] { "123 0102030405060708", "1ABCDEF0 AABB", "7FF" }, "--error 0102");
         CAN = new CANview();
         CAN.DeviceConnectionChange += (Connected, Port) => { lock (Events) Events.Add(Connected + " " + Port); };
@@ -201,5 +207,22 @@ public class CANviewDisposeTests
             Assert.False(F.CAN.Connected);
             Assert.Equal(new[] { "True /dev/ttyUSB0", "False " }, F.Events.Take(2));
         }
+    }
+
+    [Fact]
+    public void DisposeWithoutAnAdapterEndsTheScan()
+    {
+        CANviewFixture.InSandbox();
+        CANview CAN = new CANview();
+        Thread.Sleep(1000);  // the timer scans the ports and finds none
+        Assert.False(CAN.Connected);
+        CAN.Dispose();
+        Thread.Sleep(500);   // a scan still running meets the disposed port
+        TextWriter Out = Console.Out;
+        StringWriter Scan = new StringWriter();
+        Console.SetOut(Scan);
+        Thread.Sleep(1500);
+        Console.SetOut(Out);
+        Assert.DoesNotContain("CATCH", Scan.ToString());
     }
 }

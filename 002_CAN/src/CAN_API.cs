@@ -114,7 +114,7 @@ namespace CAN
         SerialPort SerPort = new SerialPort();
         /// <summary>
         /// Polls every 500 ms for the adapter; DetectDevice stops it while probing ports and leaves
-        /// it stopped once the adapter answers.
+        /// it stopped once the adapter answers. Dispose ends it, and a scan still running then.
         /// </summary>
         System.Timers.Timer TimerDetectorDevice = new System.Timers.Timer(500);
 
@@ -380,6 +380,7 @@ namespace CAN
 
         public void Dispose()
         {
+            TimerDetectorDevice.Dispose();
             ListeningFlag = false;
             DevConnected = false;
             if (DeviceConnectionChange != null) DeviceConnectionChange(false, "");
