@@ -627,11 +627,11 @@ namespace CAN
             if (ValidAnswer(Ansver, COMM_GET_DEVICE_ID))
             {
                     // The last two data bytes hold the device number; the name is the text before
-                    // them, cut to 13 characters, the length of DeviceSuported.
+                    // them, cut to the length of DeviceSuported.
                     ID.Nr[0x00] = Ansver.Data[Ansver.Data.Length - 0x02];
                     ID.Nr[0x01] = Ansver.Data[Ansver.Data.Length - 0x01];
                     ID.Name = ASCIIEncoding.ASCII.GetString(Ansver.Data, 0x00, Ansver.Data.Length - 0x03);
-                    ID.Name = ID.Name.Substring(0x00, 0x0D);
+                    ID.Name = ID.Name.Substring(0x00, DeviceSuported.Length);
             }
             return ID;
         }
